@@ -1,0 +1,28 @@
+namespace ValriRel.Firewall;
+
+internal sealed record FirewallRule(
+    string Name,
+    string Description,
+    string Grouping,
+    string ApplicationName,
+    int Direction,
+    int Action,
+    int Protocol,
+    int Profiles,
+    bool Enabled,
+    string LocalAddresses,
+    string RemoteAddresses,
+    string InterfaceTypes,
+    string ServiceName,
+    string LocalPorts,
+    string RemotePorts,
+    string IcmpTypesAndCodes,
+    bool EdgeTraversal,
+    string[]? Interfaces = null,
+    string LocalUserAuthorizedList = "",
+    string RemoteUserAuthorizedList = "",
+    string RemoteMachineAuthorizedList = "",
+    string LocalAppPackageId = "",
+    string LocalUserOwner = "",
+    int SecureFlags = 0,
+    int EdgeTraversalOptions = 0);
