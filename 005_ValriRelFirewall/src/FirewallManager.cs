@@ -381,6 +381,27 @@ public sealed partial class FirewallManager
         }
     }
 
+    /// <summary>
+    /// Devuelve la ruta de Windows del programa en una sola forma: unidad local, separadores «\» sin repetir y
+    /// archivo .exe. Se aplican las reglas de Windows en cualquier sistema, sin depender de Path.GetFullPath.
+    /// </summary>
+    public static string NormalizeProgramPath(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path) || path.Length < 4 || !char.IsAsciiLetter(path[0]) || path[1] != ':')
+            throw InvalidProgramPath();
+
+        var rest = path[2..].Replace('/', '\\');
+        if (rest[0] != '\\' || rest.IndexOfAny(['*', '?', ':', '<', '>', '"', '|']) >= 0 || rest.Any(char.IsControl))
+            throw InvalidProgramPath();
+
+        var segments = rest.Split('\\', StringSplitOptions.RemoveEmptyEntries);
+        if (segments.Length == 0 || segments.Any(segment => segment is "." or "..") ||
+            !segments[^1].EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || segments[^1].Length == 4)
+            throw InvalidProgramPath();
+
+        return path[..2] + "\\" + string.Join('\\', segments);
+    }
+
     internal static ArgumentException InvalidProgramPath() =>
         new("Selecciona la ruta absoluta de un archivo .exe local, sin comodines ni segmentos relativos.", "path");
 }
