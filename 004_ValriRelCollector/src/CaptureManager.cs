@@ -9,7 +9,7 @@ internal sealed class CaptureManager:IDisposable
  readonly SemaphoreSlim _lifecycle=new(1);
  readonly Dictionary<string,List<(DateTimeOffset Start,DateTimeOffset? Stop)>>_intervals=new();
  readonly Dictionary<string,int>_clients=new();
- INetworkCapture? _capture;readonly Func<Action<ProcessIdentity,DateTimeOffset,long,bool,bool>,INetworkCapture>_factory;
+ INetworkCapture? _capture;readonly Func<Action<ProcessIdentity?,DateTimeOffset,long,bool,bool>,INetworkCapture>_factory;
  string _session=Guid.NewGuid().ToString();DateTimeOffset _started=DateTimeOffset.UtcNow;
  HourlyTraffic _traffic=new();
  const int InternetCacheLimit = 8192;
@@ -19,7 +19,7 @@ internal sealed class CaptureManager:IDisposable
  bool _internetOverflow;
  long _unknown,_lost;string? _error;bool _disposed;
 
- public CaptureManager(string path,Func<Action<ProcessIdentity,DateTimeOffset,long,bool,bool>,INetworkCapture>?factory=null){_store=new(path);_factory=factory??(receive=>new NetworkCapture(receive,null));}
+ public CaptureManager(string path,Func<Action<ProcessIdentity?,DateTimeOffset,long,bool,bool>,INetworkCapture>?factory=null){_store=new(path);_factory=factory??(receive=>new NetworkCapture(receive,null));}
 
  public async Task Connect(string user)
  {
