@@ -729,6 +729,21 @@ public partial class HistoryWindow : Window
         scroll?.ScrollToHorizontalOffset(columnaManteniendoScroll);
     }
 
+    // Primer descendiente del tipo pedido en el árbol visual, recorrido en profundidad.
+    private static T? BuscarElementoVisual<T>(DependencyObject elemento) where T : DependencyObject
+    {
+        for (var indice = 0; indice < VisualTreeHelper.GetChildrenCount(elemento); indice++)
+        {
+            var hijo = VisualTreeHelper.GetChild(elemento, indice);
+            if ((hijo as T ?? BuscarElementoVisual<T>(hijo)) is { } encontrado)
+            {
+                return encontrado;
+            }
+        }
+
+        return null;
+    }
+
     private void RowsGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         var seleccionada = RowsGrid.SelectedItem as FilaResumen;
