@@ -38,11 +38,12 @@ public partial class MainWindow : Window
         _verification = verification;
         _settingsPath = settingsPath;
         _settings = verification && settingsPath is null ? new UserSettings() : UserSettings.Load(settingsPath);
+        // Los controles avisan de cambios ya al crearse (la opacidad se ajusta a su mínimo): no son del usuario.
+        _updating = true;
         InitializeComponent();
         _mini = new MiniWindow(this);
         _timer.Tick += (_, _) => Tick();
 
-        _updating = true;
         AdapterBox.Items.Add(Automatico);
         AdapterBox.SelectedIndex = 0;
         RangeBox.SelectedIndex = _settings.RangeIndex;

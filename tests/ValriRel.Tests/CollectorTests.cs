@@ -137,10 +137,6 @@ public class CollectorTests : IDisposable
     [InlineData("192.0.0.8", false)]
     [InlineData("198.18.0.1", false)]
     [InlineData("203.0.113.5", false)]
-    public void InternetAddressOfIPv4(string address, bool expected) =>
-        Assert.Equal(expected, InternetAddress.IsInternet(IPAddress.Parse(address)));
-
-    [Theory]
     [InlineData("2606:4700::1111", true)]
     [InlineData("::ffff:8.8.8.8", true)]
     [InlineData("64:ff9b::808:808", true)]
@@ -161,7 +157,7 @@ public class CollectorTests : IDisposable
     [InlineData("2001:10::1", false)]
     [InlineData("2002::1", false)]
     [InlineData("3fff::1", false)]
-    public void InternetAddressOfIPv6(string address, bool expected) =>
+    public void InternetAddressIsInternetOnlyForGloballyReachableAddresses(string address, bool expected) =>
         Assert.Equal(expected, InternetAddress.IsInternet(IPAddress.Parse(address)));
 
     [Fact]
