@@ -58,6 +58,26 @@ internal sealed class ComFirewallBackend : IFirewallBackend
                 entry.LocalAddresses = rule.LocalAddresses;
                 entry.RemoteAddresses = rule.RemoteAddresses;
                 entry.InterfaceTypes = rule.InterfaceTypes;
+                if (rule.Interfaces is { Length: > 0 })
+                {
+                    entry.Interfaces = rule.Interfaces.Cast<object>().ToArray();
+                }
+                if (rule.ServiceName.Length != 0)
+                {
+                    entry.ServiceName = rule.ServiceName;
+                }
+                if (rule.LocalPorts.Length != 0)
+                {
+                    entry.LocalPorts = rule.LocalPorts;
+                }
+                if (rule.RemotePorts.Length != 0)
+                {
+                    entry.RemotePorts = rule.RemotePorts;
+                }
+                if (rule.IcmpTypesAndCodes.Length != 0)
+                {
+                    entry.IcmpTypesAndCodes = rule.IcmpTypesAndCodes;
+                }
                 entry.EdgeTraversal = rule.EdgeTraversal;
                 entry.Enabled = rule.Enabled;
 
