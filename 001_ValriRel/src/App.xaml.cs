@@ -147,7 +147,7 @@ public partial class App : WindowsApp
                 Shutdown();
             }
             catch (Exception exception)
-                when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+                when (exception is IOException or UnauthorizedAccessException or COMException or System.Security.SecurityException)
             {
                 Shutdown(1);
             }

@@ -55,8 +55,15 @@ internal sealed class InternetNotificationQueue(Func<long, Task<bool>> claim, Fu
             catch (TaskCanceledException) { break; }
             catch (OperationCanceledException) { break; }
             catch (Exception) { failed = true; }
-            finally { lock (_gate) _queued.Remove(notice.Id); }
-            if (failed) break;
+            finally
+            {
+                lock (_gate)
+                {
+                    _queued.Remove(notice.Id);
+                    if (failed) { _pending.Clear(); _queued.Clear(); _running = false; }
+                }
+            }
+            if (failed) return;
         }
         lock (_gate) { _pending.Clear(); _queued.Clear(); _running = false; }
     }
