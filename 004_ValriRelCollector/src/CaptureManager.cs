@@ -105,7 +105,7 @@ internal sealed class CaptureManager:IDisposable
 
  void ResetSession()
  {
-  _traffic=new();_session=Guid.NewGuid().ToString();_started=DateTimeOffset.UtcNow;_unknown=0;_lost=0;
+  _traffic=new();_session=Guid.NewGuid().ToString();_started=DateTimeOffset.UtcNow;_unknown=0;_lost=-(_capture?.LostEvents??0);
   foreach(var user in _intervals.Keys.ToArray())
    if(!_clients.ContainsKey(user))_intervals.Remove(user);
    else _intervals[user]=[.. _intervals[user].Where(i=>!i.Stop.HasValue||i.Stop.Value>DateTimeOffset.UtcNow.AddHours(-1))];
@@ -129,7 +129,7 @@ internal sealed class CaptureManager:IDisposable
       _savedInternet[item.Key]=item.Value.FirstSeenUtc;
       if(_savedInternetOrder.Count>InternetCacheLimit)_savedInternet.Remove(_savedInternetOrder.Dequeue());
      }
-     _pendingInternet.Clear();
+     _pendingInternet.Clear();_internetOverflow=false;
     }
     _error=null;
     if(!stopped&&DateTimeOffset.UtcNow-_started>TimeSpan.FromDays(1))ResetSession();
