@@ -151,7 +151,7 @@ internal sealed class CaptureManager:IDisposable
    if(_internetOverflow)status+=" · Se ha alcanzado el límite de nuevos programas pendientes";
    if(request.Command=="poll")
    {
-    try{return new CollectorResponse(status,active,lost,_unknown,null,false,null,_store.ReadPendingInternetUses(user,32));}
+    try{return new CollectorResponse(status,active,lost,_unknown,null,false,null,_store.ReadPendingInternetUses(user,CollectorProtocol.MaxNotices));}
     catch(Exception error){return new CollectorResponse("No se pueden leer los avisos de Internet: "+error.Message,active,lost,_unknown,null,false,null,null);}
    }
    if(request.Command=="claim-notification")
@@ -165,11 +165,11 @@ internal sealed class CaptureManager:IDisposable
    {
     if(request.Command=="historial-resumen")
     {
-     var rows=_store.ConsultarResumenPorAplicacion(user,request.FromUtc,request.ToUtc,5001);
-     return new CollectorResponse(status,active,lost,_unknown,null,rows.Length>5000,null,null,false,null,null,[..rows.Take(5000)]);
+     var rows=_store.ConsultarResumenPorAplicacion(user,request.FromUtc,request.ToUtc,CollectorProtocol.MaxRows+1);
+     return new CollectorResponse(status,active,lost,_unknown,null,rows.Length>CollectorProtocol.MaxRows,null,null,false,null,null,[..rows.Take(CollectorProtocol.MaxRows)]);
     }
-    var all=_store.Read(user,request.FromUtc,request.ToUtc,5001);
-    return new CollectorResponse(status,active,lost,_unknown,[.. all.Take(5000)],all.Length>5000);
+    var all=_store.Read(user,request.FromUtc,request.ToUtc,CollectorProtocol.MaxRows+1);
+    return new CollectorResponse(status,active,lost,_unknown,[.. all.Take(CollectorProtocol.MaxRows)],all.Length>CollectorProtocol.MaxRows);
    }
    catch(Exception error){return new CollectorResponse("No se puede leer el historial: "+error.Message,false,0,0,null,false,request.Command=="historial-resumen"?"HISTORY_QUERY":null);}
   }

@@ -76,7 +76,7 @@ public sealed class HistoryStore : IDisposable {
         transaction.Commit();
     }
     /// <summary>Returns display history for one user over the half-open UTC interval [from,to).</summary>
-    public HistoryRow[] Read(string user, long from, long to, int limit = 5001) {
+    public HistoryRow[] Read(string user, long from, long to, int limit = CollectorProtocol.MaxRows + 1) {
         using var command = _connection.CreateCommand();
         command.CommandText = """
             SELECT h.hour_utc,a.name,a.path,SUM(h.download_bytes),SUM(h.upload_bytes)
@@ -85,14 +85,14 @@ public sealed class HistoryStore : IDisposable {
             GROUP BY h.hour_utc,h.app_key ORDER BY h.hour_utc DESC,SUM(h.download_bytes)+SUM(h.upload_bytes) DESC LIMIT $limit
             """;
         command.Parameters.AddWithValue("$user", user); command.Parameters.AddWithValue("$from", from);
-        command.Parameters.AddWithValue("$to", to); command.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, 5001));
+        command.Parameters.AddWithValue("$to", to); command.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, CollectorProtocol.MaxRows + 1));
         using var reader = command.ExecuteReader(); var result = new List<HistoryRow>();
         while (reader.Read()) result.Add(new HistoryRow(reader.GetInt64(0), reader.GetString(1), reader.GetString(2), reader.GetInt64(3), reader.GetInt64(4)));
         return result.ToArray();
     }
 
     /// <summary>Consolida el historial de tráfico de un usuario sólo dentro del intervalo UTC [desde, hasta).</summary>
-    public ResumenAplicacion[] ConsultarResumenPorAplicacion(string usuario, long desde, long hasta, int limite = 5001) {
+    public ResumenAplicacion[] ConsultarResumenPorAplicacion(string usuario, long desde, long hasta, int limite = CollectorProtocol.MaxRows + 1) {
         using var comando = _connection.CreateCommand();
         comando.CommandText = """
             SELECT aplicaciones.name,aplicaciones.path,SUM(trafico.download_bytes),SUM(trafico.upload_bytes)
@@ -105,7 +105,7 @@ public sealed class HistoryStore : IDisposable {
         comando.Parameters.AddWithValue("$usuario", usuario);
         comando.Parameters.AddWithValue("$desde", desde);
         comando.Parameters.AddWithValue("$hasta", hasta);
-        comando.Parameters.AddWithValue("$limite", Math.Clamp(limite, 1, 5001));
+        comando.Parameters.AddWithValue("$limite", Math.Clamp(limite, 1, CollectorProtocol.MaxRows + 1));
         using var lector = comando.ExecuteReader();
         var resultados = new List<ResumenAplicacion>();
         while (lector.Read()) resultados.Add(new ResumenAplicacion(
@@ -135,14 +135,14 @@ public sealed class HistoryStore : IDisposable {
     }
 
     /// <summary>Lee notificaciones todavía no entregadas del usuario, en orden estable y acotado a 32.</summary>
-    public InternetNotice[] ReadPendingInternetUses(string user, int limit = 32) {
+    public InternetNotice[] ReadPendingInternetUses(string user, int limit = CollectorProtocol.MaxNotices) {
         using var command = _connection.CreateCommand();
         command.CommandText = """
             SELECT id,name,path,first_seen_utc FROM internet_applications
             WHERE user_sid=$user AND notice_claimed=0
             ORDER BY first_seen_utc,id LIMIT $limit
             """;
-        command.Parameters.AddWithValue("$user", user); command.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, 32));
+        command.Parameters.AddWithValue("$user", user); command.Parameters.AddWithValue("$limit", Math.Clamp(limit, 1, CollectorProtocol.MaxNotices));
         using var reader = command.ExecuteReader(); var result = new List<InternetNotice>();
         while (reader.Read()) result.Add(new InternetNotice(reader.GetInt64(0), reader.GetString(1), reader.GetString(2), reader.GetInt64(3)));
         return result.ToArray();

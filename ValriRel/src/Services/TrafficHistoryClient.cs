@@ -25,7 +25,7 @@ internal sealed class TrafficHistoryClient : IDisposable
     private StreamWriter? _writer;
 
     public TrafficHistoryClient()
-        : this("ValriRel.Traffic.v1", CollectorServiceIdentity.Validate, true)
+        : this(CollectorProtocol.PipeName, CollectorServiceIdentity.Validate, true)
     {
     }
 
