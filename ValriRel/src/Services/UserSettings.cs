@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using ValriRel.Core;
 
 namespace ValriRel.Services;
 
@@ -15,7 +16,7 @@ public sealed class UserSettings
     public bool StartWithWindows { get; set; }
     public bool InBits { get; set; } = true;
     public string ScaleSelection { get; set; } = "Auto";
-    public double ManualScaleBytesPerSecond { get; set; } = 12_500_000;
+    public double ManualScaleBytesPerSecond { get; set; } = TrafficScale.DefaultManualBytesPerSecond;
     public int MiniOpacityPercent { get; set; } = 50;
 
     private static string PathName =>
@@ -36,10 +37,10 @@ public sealed class UserSettings
             var value = JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(location)) ?? new();
             value.RangeIndex = Math.Clamp(value.RangeIndex, 0, 2);
             value.MiniOpacityPercent = Math.Clamp(value.MiniOpacityPercent, 20, 100);
-            if (!ValriRel.Core.TrafficScale.IsValidSelection(value.ScaleSelection))
+            if (!TrafficScale.IsValidSelection(value.ScaleSelection))
                 value.ScaleSelection = "Auto";
-            if (!ValriRel.Core.TrafficScale.IsValidManual(value.ManualScaleBytesPerSecond))
-                value.ManualScaleBytesPerSecond = 12_500_000;
+            if (!TrafficScale.IsValidManual(value.ManualScaleBytesPerSecond))
+                value.ManualScaleBytesPerSecond = TrafficScale.DefaultManualBytesPerSecond;
             if (!Enum.IsDefined(value.LastView)) value.LastView = ViewMode.Window;
             return value;
         }
