@@ -156,7 +156,7 @@ internal sealed class CaptureManager:IDisposable
    }
    if(request.Command=="claim-notification")
    {
-    try{return new CollectorResponse(status,active,lost,_unknown,null,false,null,null,_store.ClaimInternetNotice(user,request.NotificationId!));}
+    try{return new CollectorResponse(status,active,lost,_unknown,null,false,null,null,_store.ClaimInternetNotice(user,request.NotificationId));}
     catch(Exception error){return new CollectorResponse("No se puede guardar el aviso de Internet: "+error.Message,active,lost,_unknown,null,false,"NOTICE_CLAIM");}
    }
    if(request.Command is not ("history" or "historial-resumen"))return new CollectorResponse(status,active,lost,_unknown,null,false);

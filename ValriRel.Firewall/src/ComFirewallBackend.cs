@@ -130,7 +130,7 @@ internal sealed class ComFirewallBackend : IFirewallBackend
         try
         {
             rulesObject = ((dynamic)settings).Rules;
-            return operation(rulesObject!);
+            return operation(rulesObject);
         }
         finally
         {

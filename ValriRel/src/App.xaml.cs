@@ -29,7 +29,7 @@ public partial class App : WindowsApp
     private bool _verification;
     private ToolStripMenuItem? _startupItem;
 
-    internal async System.Threading.Tasks.Task VerificarGestosIcono(Action<ViewMode> comprobarVista)
+    internal async Task VerificarGestosIcono(Action<ViewMode> comprobarVista)
     {
         if (!_verification || _tray is null || _window is null || _menu is null)
         {

@@ -30,8 +30,7 @@ public partial class BlockedProgramsWindow : Window
   private async Task Refresh()
   {
     if (_busy || _verification) return;
-    var selected = ProgramsGrid.SelectedItem as FirewallProgram;
-    var selectedPath = selected?.AppPath;
+    var selectedPath = (ProgramsGrid.SelectedItem as FirewallProgram)?.AppPath;
     SetBusy(true);
     StatusText.Text = "Consultando programas bloqueados…";
     try { await LoadPrograms(selectedPath); }

@@ -62,11 +62,11 @@ public partial class HistoryWindow : Window
         }
     }
 
-    private ValriRel.History.ResumenAplicacion[] _resumenAplicaciones = [];
+    private ResumenAplicacion[] _resumenAplicaciones = [];
     private readonly ColeccionResumen _filas = new();
     private readonly TrafficHistoryClient? _client;
     private readonly bool _verification;
-    private readonly Func<System.Threading.Tasks.Task<FirewallListing>>? _consultarPermisos;
+    private readonly Func<Task<FirewallListing>>? _consultarPermisos;
     private Dictionary<string, bool>? _bloqueosPorRuta;
     private readonly Func<CollectorRequest, Task<CollectorResponse>>? _solicitarHistorial;
     private readonly DispatcherTimer _temporizadorActualizacion;
@@ -83,7 +83,7 @@ public partial class HistoryWindow : Window
         TrafficHistoryClient? client,
         Func<CollectorRequest, Task<CollectorResponse>>? solicitarHistorial = null,
         TimeSpan? intervaloActualizacion = null,
-        Func<System.Threading.Tasks.Task<FirewallListing>>? consultarPermisos = null)
+        Func<Task<FirewallListing>>? consultarPermisos = null)
     {
         _client = client;
         _verification = client is null;

@@ -15,7 +15,7 @@ namespace ValriRel.Services;
 /// </summary>
 internal static class FirewallActions
 {
-    internal static async Task<FirewallListing> Read(TrafficHistoryClient client)
+    internal static async Task<FirewallListing> Read(TrafficHistoryClient? client)
     {
         if (client is null)
             throw new IOException("El servicio de ¡ValriRel! no está conectado.");
@@ -64,7 +64,7 @@ internal static class FirewallActions
             using WindowsIdentity identity = WindowsIdentity.GetCurrent();
             bool administrator = new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
             // SYSTEM puede aplicar el cambio sin más; cualquier otro usuario necesita ser administrador con el token elevado.
-            if (!identity.IsSystem && (!administrator || !GetTokenInformation(identity.AccessToken, 20, out int elevation, 4, out int length) || elevation == 0))
+            if (!identity.IsSystem && (!administrator || !GetTokenInformation(identity.AccessToken, 20, out int elevation, 4, out _) || elevation == 0))
                 throw new UnauthorizedAccessException("Windows debe autorizar el cambio con permisos de administrador.");
             var manager = new FirewallManager();
             if (removeAll)

@@ -52,7 +52,6 @@ internal sealed class InternetNotificationQueue(Func<long, Task<bool>> claim, Fu
                     await Task.Delay(_interval, _stop.Token).ConfigureAwait(false);
                 }
             }
-            catch (TaskCanceledException) { break; }
             catch (OperationCanceledException) { break; }
             catch (Exception) { failed = true; }
             finally

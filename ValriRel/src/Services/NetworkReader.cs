@@ -59,9 +59,8 @@ public static class NetworkReader
                     0, "Sin conexión");
 
             var stats = adapter.GetIPStatistics();
-            DateTimeOffset captured = DateTimeOffset.Now;
             var counters = new CounterReading(adapter.Id, stats.BytesReceived, stats.BytesSent,
-                Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency, captured);
+                Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency, DateTimeOffset.Now);
 
             IPInterfaceProperties properties = adapter.GetIPProperties();
             string? address = properties.UnicastAddresses
