@@ -169,7 +169,7 @@ internal sealed class ComFirewallBackend : IFirewallBackend
     private static FirewallRule ReadRule(object rule)
     {
         dynamic r = rule;
-        var rule2 = new FirewallRule(
+        var header = new FirewallRule(
             Text(r.Name),
             Text(r.Description),
             Text(r.Grouping),
@@ -195,16 +195,16 @@ internal sealed class ComFirewallBackend : IFirewallBackend
             "",
             0,
             0);
-        if (!FirewallManager.TryGetOwnership(rule2, out _, out _))
+        if (!FirewallManager.TryGetOwnership(header, out _, out _))
         {
-            return rule2;
+            return header;
         }
 
         return new FirewallRule(
-            rule2.Name,
-            rule2.Description,
-            rule2.Grouping,
-            rule2.ApplicationName,
+            header.Name,
+            header.Description,
+            header.Grouping,
+            header.ApplicationName,
             (int)r.Direction,
             (int)r.Action,
             (int)r.Protocol,
@@ -213,7 +213,7 @@ internal sealed class ComFirewallBackend : IFirewallBackend
             Text(r.LocalAddresses),
             Text(r.RemoteAddresses),
             Text(r.InterfaceTypes),
-            Text(r.serviceName),
+            Text(r.ServiceName),
             Text(r.LocalPorts),
             Text(r.RemotePorts),
             Text(r.IcmpTypesAndCodes),

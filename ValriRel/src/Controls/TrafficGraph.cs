@@ -92,7 +92,7 @@ public sealed class TrafficGraph : FrameworkElement
     }
 
     private static void DrawSeries(DrawingContext dc, TrafficSample[] samples,
-        Func<TrafficSample, Point> position, Brush color, double baseline, bool fill,
+        Func<TrafficSample, Point> position, Brush brush, double baseline, bool fill,
         double strokeWidth)
     {
         var segment = new List<Point>();
@@ -116,16 +116,16 @@ public sealed class TrafficGraph : FrameworkElement
                         context.PolyLineTo(segment, true, false);
                         context.LineTo(new Point(segment[^1].X, baseline), true, false);
                     }
-                    var color32 = ((SolidColorBrush)color).Color;
+                    var color = ((SolidColorBrush)brush).Color;
                     dc.DrawGeometry(new LinearGradientBrush(
-                        Color.FromArgb(50, color32.R, color32.G, color32.B),
-                        Color.FromArgb(0, color32.R, color32.G, color32.B), 90), null, area);
+                        Color.FromArgb(50, color.R, color.G, color.B),
+                        Color.FromArgb(0, color.R, color.G, color.B), 90), null, area);
                 }
-                dc.DrawGeometry(null, new Pen(color, strokeWidth) { LineJoin = PenLineJoin.Round }, geometry);
+                dc.DrawGeometry(null, new Pen(brush, strokeWidth) { LineJoin = PenLineJoin.Round }, geometry);
             }
             else if (segment.Count == 1)
             {
-                dc.DrawEllipse(color, null, segment[0], strokeWidth * 1.25, strokeWidth * 1.25);
+                dc.DrawEllipse(brush, null, segment[0], strokeWidth * 1.25, strokeWidth * 1.25);
             }
             segment.Clear();
         }
@@ -140,8 +140,8 @@ public sealed class TrafficGraph : FrameworkElement
         Flush();
     }
 
-    private FormattedText Formatted(string value, double size, Brush color) => new(value,
-        CultureInfo.GetCultureInfo("es-ES"), FlowDirection.LeftToRight, _font, size, color,
+    private FormattedText Formatted(string value, double size, Brush brush) => new(value,
+        CultureInfo.GetCultureInfo("es-ES"), FlowDirection.LeftToRight, _font, size, brush,
         VisualTreeHelper.GetDpi(this).PixelsPerDip);
 
     private void Text(DrawingContext dc, string value, double size, Brush brush, double x, double y) =>
