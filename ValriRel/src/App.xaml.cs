@@ -12,7 +12,6 @@ using System.Windows.Forms;
 using ValriRel.Core;
 using ValriRel.Services;
 using WindowsApp = System.Windows.Application;
-using FormsApplication = System.Windows.Forms.Application;
 
 namespace ValriRel;
 
